@@ -82,7 +82,7 @@ namespace DLibSvc
             }
             catch (Exception ex)
             {
-                LANDETROLog.LogWarning("Exception while running DLib background tasks. DLib will continue, but no background tasks will be executed. Exception is: ", ex.ToString());
+                LANDETROLog.LogWarning("Exception while running DLib background tasks. DLib will continue, but no background tasks will be executed. Exception is: {0}", ex.ToString());
             }
         }
 
@@ -150,7 +150,7 @@ namespace DLibSvc
             try
             {
                 ProcessStartInfo updaterInfo = new ProcessStartInfo();
-                updaterInfo.FileName = Configuration.HomeFolder + @"\updater.exe";
+                updaterInfo.FileName = Path.Combine(Configuration.HomeFolder, "updater.exe");
                 updaterInfo.CreateNoWindow = true;
 
                 if (File.Exists(updaterInfo.FileName))
