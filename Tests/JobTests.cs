@@ -17,8 +17,8 @@ public class JobTests : IDisposable
 
     private class HostedService : DLibService
     {
-        public void Start() { OnStart(new string[0]); }
-        public void Stop() { OnStop(); }
+        public void StartAsHost() { OnStart(new string[0]); }
+        public void StopAsHost() { OnStop(); }
     }
 
     public JobTests()
@@ -69,11 +69,11 @@ public class JobTests : IDisposable
     {
         int start = Log("xunit.console").Length;
         var service = new HostedService();
-        service.Start();
+        service.StartAsHost();
         var clock = Stopwatch.StartNew();
         while (!until(Log("xunit.console").Substring(start)) && clock.Elapsed.TotalSeconds < seconds) Thread.Sleep(200);
         clock.Restart();
-        service.Stop();
+        service.StopAsHost();
         Assert.True(clock.Elapsed.TotalSeconds < 3);
         return Log("xunit.console").Substring(start);
     }
