@@ -23,7 +23,7 @@ namespace UpdaterLib
             }
 
             AutoUpdateConfiguration autoUpdateConfig = commonOp.LoadAutoUpdateConfiguration(Configuration.UpdateConfigFilePath);
-            if (string.IsNullOrEmpty(autoUpdateConfig.UpdateSource) || !Directory.Exists(autoUpdateConfig.UpdateSource))
+            if (!Directory.Exists(autoUpdateConfig.UpdateSource))
             {
                 Fail("Update source folder --{0}-- not found. No update is installed.", autoUpdateConfig.UpdateSource);
                 return;
