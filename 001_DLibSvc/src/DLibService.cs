@@ -121,7 +121,10 @@ namespace DLibSvc
             if ((autoUpdateConfig.Interval == AutoUpdateConfiguration.UpdateInterval.OnceADay && delta.Days >= 1) || (autoUpdateConfig.Interval == AutoUpdateConfiguration.UpdateInterval.OnceAWeek && delta.Days >= 7))
             {
                 
-                StartUpdater();
+                if (!StartUpdater())
+                {
+                    return;
+                }
 
                 // lastCheck holds the time read before the launch; the loop ends only once a
                 // reload shows a different LastUpdate.
@@ -142,10 +145,9 @@ namespace DLibSvc
         }
 
         /// <summary>
-        /// Returns normally whether or not a process starts, so CheckForUpdates always goes on to
-        /// its wait loop.
+        /// Returns whether the updater process was started; CheckForUpdates waits for it only then.
         /// </summary>
-        private void StartUpdater()
+        private bool StartUpdater()
         {
             try
             {
@@ -158,6 +160,7 @@ namespace DLibSvc
                     LANDETROLog.LogInfo("Starting {0} ", updaterInfo.FileName);
                     updaterInfo.Arguments = "/IgnoreRunningProcesses";
                     Process.Start(updaterInfo);
+                    return true;
                 }
                 else
                 {
@@ -168,6 +171,7 @@ namespace DLibSvc
             {
                 LANDETROLog.LogInfo("Exception invoking updater.exe {0}, {1}", ex.Message, ex.StackTrace);
             }
+            return false;
         }
     }
 }
