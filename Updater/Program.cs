@@ -1,5 +1,4 @@
 using System;
-using System.Web;
 using DLibCommon;
 using UpdaterLib;
 using UpdaterLib.Utils;
