@@ -19,7 +19,7 @@ namespace Updater
                 if ((!p.HasSimpleParam("InstallNow") && !p.HasSimpleParam("DisplayProgress")) &&
                     !p.HasSimpleParam("IgnoreRunningProcesses"))
                 {
-                    LANDETROLog.LogError("Unexpected parameter list. Supoorted parameters are: /InstallNow /DisplayProgress /IgnoreRunningProcesses", new object[0]);
+                    LANDETROLog.LogError("Unexpected parameter list. Supoorted parameters are: /InstallNow /DisplayProgress /IgnoreRunningProcesses");
                     Console.WriteLine("Unexpected parameter list. Supoorted parameters are: /InstallNow /DisplayProgress /IgnoreRunningProcesses");
                     return;
                 }
