@@ -9,7 +9,7 @@ using UpdaterLib;
 using Xunit;
 
 // One class, so that the tests, which share the install folder and its files, run one at a time.
-public class JobTests : IDisposable
+public class ServiceAndUpdaterTests : IDisposable
 {
     private static readonly string home = Configuration.HomeFolder;
     private static readonly string source = Path.Combine(home, "source");
@@ -21,7 +21,7 @@ public class JobTests : IDisposable
         public void StopAsHost() { OnStop(); }
     }
 
-    public JobTests()
+    public ServiceAndUpdaterTests()
     {
         Dispose();
         Environment.SetEnvironmentVariable("DLIB_SERVER_PORT", "0");
