@@ -130,7 +130,10 @@ public class ServiceAndUpdaterTests : IDisposable
     public void ServiceStopsWhileWaitingForTheUpdater()
     {
         WriteConfig("OnceADay", "");
+        int start = Log("updater").Length;
         Assert.Contains("Starting /", RunService(text => text.Contains("Starting /"), 10));
+        // The updater goes on after the stop; let it end before the next test writes its files.
+        Assert.True(SpinWait.SpinUntil(() => Log("updater").Substring(start).Contains("ERROR Update source folder"), 10000));
     }
 
     [Fact]
